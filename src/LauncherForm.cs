@@ -54,8 +54,9 @@ namespace PatrolLauncher
 
 			var art = new PictureBox { Bounds = new Rectangle(0, 0, 760, 380), SizeMode = PictureBoxSizeMode.StretchImage };
 			// When the banner resource is absent, the picture box stays empty.
+			// The copy keeps the banner once its stream is closed; GDI+ may read the stream again to paint.
 			using (var s = typeof(LauncherForm).Assembly.GetManifestResourceStream("banner.jpg"))
-				if (s != null) art.Image = Image.FromStream(s);
+				if (s != null) using (var image = Image.FromStream(s)) art.Image = new Bitmap(image);
 			Controls.Add(art);
 
 			status.SetBounds(28, 394, 520, 30);

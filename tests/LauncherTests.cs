@@ -1,16 +1,18 @@
 /*
  * Drives Patcher against the stand-in update server, started in-process on a free localhost port,
- * with temporary folders for what is served and what is installed; then checks Chunker's rules,
- * which the reuse of pieces rests on.
+ * with temporary folders for what is served and what is installed; shows the window once; then
+ * checks Chunker's rules, which the reuse of pieces rests on.
  */
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace PatrolLauncher
@@ -19,7 +21,7 @@ namespace PatrolLauncher
 	{
 		readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
-		public void Dispose() { Directory.Delete(root, true); }
+		public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
 
 		string Folder()
 		{
@@ -124,6 +126,26 @@ namespace PatrolLauncher
 			Assert.Null(Patcher.InstalledVersion(p.Dir));
 			Program.AfterInstall(p);
 			Assert.Equal("1.2", Patcher.InstalledVersion(p.Dir));
+		}
+
+		// The banner must still paint on screen once the resource stream it was read from is closed.
+		// Needs a display.
+		[Fact]
+		public void WindowShowsTheBanner()
+		{
+			using (var form = new LauncherForm())
+			{
+				form.Show();
+				form.Refresh();
+				Application.DoEvents();
+				var art = form.Controls.OfType<PictureBox>().Single();
+				using (var shot = new Bitmap(1, 1))
+				{
+					using (var g = Graphics.FromImage(shot)) g.CopyFromScreen(art.PointToScreen(new Point(10, 10)), Point.Empty, new Size(1, 1));
+					Assert.Equal(((Bitmap)art.Image).GetPixel(10, 10), shot.GetPixel(0, 0));
+				}
+				form.Close();
+			}
 		}
 
 		List<Chunker.Piece> Split(byte[] data)
